@@ -275,6 +275,8 @@ namespace Img2Pdf_lib
         {
             iTextSharp.text.Image objImg = iTextSharp.text.Image.GetInstance(arrImage);
             objImg.Alignment = iTextSharp.text.Element.ALIGN_MIDDLE;
+            // One page per image: images low enough to share a page would otherwise be stacked.
+            objPdf.NewPage();
             objPdf.Add(objImg);
             return true;
         }
