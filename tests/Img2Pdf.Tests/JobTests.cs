@@ -92,8 +92,7 @@ namespace Img2Pdf_tests
             SaveImage(Path.Combine(strDir, "02.jpg"), 900, 300, Color.Green, Color.Green);
             SaveImage(Path.Combine(NewFolder("book/sub"), "01.png"), 300, 450, Color.Red, Color.Red);
             File.WriteAllText(Path.Combine(NewFolder("book/empty"), "notes.txt"), "no image");
-            FastZip objZip = new FastZip();
-            objZip.CreateZip(Path.Combine(strDir, "inner.zip"), Path.Combine(strDir, "sub"), false, "");
+            new FastZip().CreateZip(Path.Combine(strDir, "inner.zip"), Path.Combine(strDir, "sub"), false, "");
             // With -d=portrait the two wide pages are 600x200 each: they still take a page each.
             string strOutput = RunImg2Pdf("-w=600", "-h=800", "-d=portrait", strDir);
             Assert.True(strOutput.IndexOf("> 01.png") < strOutput.IndexOf("> 02.jpg") && strOutput.IndexOf("> 02.jpg") < strOutput.IndexOf("> 03.png"), strOutput);
