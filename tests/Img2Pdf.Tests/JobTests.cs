@@ -95,7 +95,7 @@ namespace Img2Pdf_tests
             new FastZip().CreateZip(Path.Combine(strDir, "inner.zip"), Path.Combine(strDir, "sub"), false, "");
             // With -d=portrait the two wide pages are 600x200 each: they still take a page each.
             string strOutput = RunImg2Pdf("-w=600", "-h=800", "-d=portrait", strDir);
-            Assert.True(strOutput.IndexOf("> 01.png") < strOutput.IndexOf("> 02.jpg") && strOutput.IndexOf("> 02.jpg") < strOutput.IndexOf("> 03.png"), strOutput);
+            Assert.Matches(@"> 01\.png\s+> 02\.jpg\s+> 03\.png", strOutput);
             Assert.Contains("> " + strDir + " -> 3", strOutput);
             PdfReader objReader = new PdfReader(strDir + ".pdf");
             Assert.Equal(3, objReader.NumberOfPages);
@@ -218,8 +218,7 @@ namespace Img2Pdf_tests
             Assert.Contains("ERROR : source is not a zip file : " + strText, RunImg2Pdf(strText));
             Assert.Contains("ERROR : width is invalid : wide", RunImg2Pdf("-w=wide", strDir));
             Assert.False(File.Exists(strDir + ".pdf"));
-            string strOutput = RunImg2Pdf("-i");
-            Assert.True(strOutput.IndexOf("interactive mode is no longer supported") < strOutput.IndexOf("ERROR : source does not exists : "), strOutput);
+            Assert.Matches(@"interactive mode is no longer supported\s[\s\S]*ERROR : source does not exists : ", RunImg2Pdf("-i"));
             Assert.Contains("invalid parameter, too short (2)", RunImg2Pdf("-d", strDir));
             Assert.Contains("invalid parameter", RunImg2Pdf(strDir, strText));
             Assert.Empty(Directory.GetFiles(strRoot, "*.pdf"));
