@@ -349,7 +349,7 @@ namespace Img2Pdf_lib
                     #region Split
                     // À present, on a l'image complète
                     // On s'occupe de l'image de gauche
-                    Bitmap objPage1 = new Bitmap(objTemp.Width / 2, intRedimHeight);
+                    Bitmap objPage1 = new Bitmap(objTemp.Width / 2, intRedimHeight == 0 ? objTemp.Height : intRedimHeight);
                     Graphics objGD2 = Graphics.FromImage(objPage1);
                     // Select and configure output style
                     objGD2.CompositingQuality = CompositingQuality.HighQuality;
@@ -360,7 +360,7 @@ namespace Img2Pdf_lib
                     objGD2.DrawImage(objTemp, 0, 0, objTemp.Width, objTemp.Height);
                     objGD2.Dispose();
                     // À présent on s'occupe de l'image de droite
-                    Bitmap objPage2 = new Bitmap(objTemp.Width / 2, intRedimHeight);
+                    Bitmap objPage2 = new Bitmap(objTemp.Width / 2, intRedimHeight == 0 ? objTemp.Height : intRedimHeight);
 
                     Graphics objGD3 = Graphics.FromImage(objPage2);
                     // Select and configure output style
@@ -412,6 +412,7 @@ namespace Img2Pdf_lib
                     objGD0.RotateTransform(270);
                     objGD0.DrawImage(objOriginal, 0 - objOriginal.Width, 0, objOriginal.Width, objOriginal.Height);
                     objGD0.Dispose();
+                    objOriginal.Dispose();
                     objOriginal = objDbl;
                     #endregion
                 }

@@ -186,6 +186,8 @@ namespace Img2Pdf_tests
             RunImg2Pdf("-o=epub", "-w=600", "-h=800", "-d=split_rtl", strDir);
             Assert.True(ReadEpubImage(strEpub, "I0001.jpg").GetPixel(300, 400).B > 200);
             Assert.True(ReadEpubImage(strEpub, "I0002.jpg").GetPixel(300, 400).R > 200);
+            RunImg2Pdf("-o=epub", "-w=0", "-h=0", "-d=split", strDir);
+            Assert.Equal(new Size(300, 400), ReadEpubImage(strEpub, "I0002.jpg").Size);
         }
         [Fact]
         public void GreyLevelsAndContrastReducePixels()
