@@ -464,72 +464,70 @@ namespace Img2Pdf_lib
             {
                 return new Size(intOriginalWidth, intOriginalHeight);
             }
-            double ratio = (double)intOriginalWidth / (double)intOriginalHeight;
+            double dblRatio = (double)intOriginalWidth / intOriginalHeight;
             if (intRedimWidth < intRedimHeight)
             {
                 if (intOriginalWidth < intOriginalHeight)
                 {
-                    int s = System.Convert.ToInt32(intRedimWidth / ratio);
-                    if (s > intRedimHeight)
+                    int intNewHeight = System.Convert.ToInt32(intRedimWidth / dblRatio);
+                    if (intNewHeight > intRedimHeight)
                     {
-                        int tmpW = System.Convert.ToInt32(intRedimHeight * ratio);
-                        return new Size(tmpW, intRedimHeight);
+                        int intNewWidth = System.Convert.ToInt32(intRedimHeight * dblRatio);
+                        return new Size(intNewWidth, intRedimHeight);
                     }
                     else
                     {
-                        return new Size(intRedimWidth, s);
+                        return new Size(intRedimWidth, intNewHeight);
                     }
                 }
                 else if (intOriginalWidth > intOriginalHeight)
                 {
-                    int largeurS = System.Convert.ToInt32(intRedimWidth / ratio);
-                    return new Size(intRedimWidth, largeurS);
+                    int intNewHeight = System.Convert.ToInt32(intRedimWidth / dblRatio);
+                    return new Size(intRedimWidth, intNewHeight);
                 }
                 else if (intOriginalWidth == intOriginalHeight)
                 {
-                    int largeur = intRedimWidth;
-                    return new Size(intRedimWidth, largeur);
+                    return new Size(intRedimWidth, intRedimWidth);
                 }
             }
             else if (intRedimWidth > intRedimHeight)
             {
                 if (intOriginalWidth < intOriginalHeight)
                 {
-                    int largeur = System.Convert.ToInt32(intRedimHeight * ratio);
-                    return new Size(largeur, intRedimHeight);
+                    int intNewWidth = System.Convert.ToInt32(intRedimHeight * dblRatio);
+                    return new Size(intNewWidth, intRedimHeight);
                 }
                 else if (intOriginalWidth > intOriginalHeight)
                 {
                     // A landscape source in a landscape box takes the full box height first. If
                     // that makes it too wide, it takes the full width instead.
-                    int largeurG = System.Convert.ToInt32(intRedimHeight * ratio);
-                    if (largeurG > intRedimWidth)
+                    int intNewWidth = System.Convert.ToInt32(intRedimHeight * dblRatio);
+                    if (intNewWidth > intRedimWidth)
                     {
-                        int tmpW = System.Convert.ToInt32(intRedimWidth / ratio);
-                        return new Size(intRedimWidth, tmpW);
+                        int intNewHeight = System.Convert.ToInt32(intRedimWidth / dblRatio);
+                        return new Size(intRedimWidth, intNewHeight);
                     }
                     else
                     {
-                        return new Size(largeurG, intRedimHeight);
+                        return new Size(intNewWidth, intRedimHeight);
                     }
                 }
                 else if (intOriginalWidth == intOriginalHeight)
                 {
-                    int largeur = intRedimHeight;
-                    return new Size(largeur, intRedimHeight);
+                    return new Size(intRedimHeight, intRedimHeight);
                 }
             }
             else if (intRedimWidth == intRedimHeight)
             {
                 if (intOriginalWidth < intOriginalHeight)
                 {
-                    int largeur = System.Convert.ToInt32(intRedimHeight * ratio);
-                    return new Size(largeur, intRedimHeight);
+                    int intNewWidth = System.Convert.ToInt32(intRedimHeight * dblRatio);
+                    return new Size(intNewWidth, intRedimHeight);
                 }
                 else if (intOriginalWidth > intOriginalHeight)
                 {
-                    int largeur = System.Convert.ToInt32(intRedimWidth / ratio);
-                    return new Size(intRedimWidth, largeur);
+                    int intNewHeight = System.Convert.ToInt32(intRedimWidth / dblRatio);
+                    return new Size(intRedimWidth, intNewHeight);
                 }
                 else if (intOriginalWidth == intOriginalHeight)
                 {
