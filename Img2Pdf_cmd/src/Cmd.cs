@@ -138,8 +138,8 @@ namespace Img2Pdf_cmd {
 				iContrast
 			);
 			// The elapsed time covers only Lib.CreateDoc, not argument parsing.
-			double dbeMinutes = (DateTime.Now - dteStart).TotalMinutes;
-			Console.WriteLine("> finished in " + Math.Round(dbeMinutes, 2) + " minutes");
+			double dblMinutes = (DateTime.Now - dteStart).TotalMinutes;
+			Console.WriteLine("> finished in " + Math.Round(dblMinutes, 2) + " minutes");
 
 			Console.WriteLine("------");
 
