@@ -183,7 +183,7 @@ namespace Img2Pdf_lib
             }
             return 0;
         }
-        private static int AddImagesFromDir(string strFormat , object objDoc, ImageCodecInfo objEncoder, EncoderParameters arrParams, string strSource, int intWidth, int intHeight, string strDblPage, int intGrayscale, int intContrast)
+        private static int AddImagesFromDir(string strFormat , object objDoc, ImageCodecInfo objEncoder, EncoderParameters objEncoderParams, string strSource, int intWidth, int intHeight, string strDblPage, int intGrayscale, int intContrast)
         {
             int intPages = 0;
             string[] arrFiles = Directory.GetFiles(strSource);
@@ -206,7 +206,7 @@ namespace Img2Pdf_lib
                         // ids come from this running count.
                         intPages += 1;
                         MemoryStream objMemory = new MemoryStream();
-                        arrBmp[intBuffer].Save(objMemory, objEncoder, arrParams);
+                        arrBmp[intBuffer].Save(objMemory, objEncoder, objEncoderParams);
                         arrBuffer[intBuffer] = objMemory.ToArray();
                         arrBmp[intBuffer].Dispose();
                         if (strFormat == "pdf")
@@ -226,7 +226,7 @@ namespace Img2Pdf_lib
         /// Extracts the zip's images into a temp folder next to the entry assembly and then treats
         /// that folder as a directory source.
         /// </summary>
-        private static int AddImagesFromZip (string strFormat ,object objDoc, ImageCodecInfo objEncoder, EncoderParameters arrParams, string strSource, int intWidth, int intHeight, string strDblPage, int intGrayscale, int intContrast )
+        private static int AddImagesFromZip (string strFormat ,object objDoc, ImageCodecInfo objEncoder, EncoderParameters objEncoderParams, string strSource, int intWidth, int intHeight, string strDblPage, int intGrayscale, int intContrast )
         {
             string strExe = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             string strTemp = strExe + "/temp-" + Path.GetFileNameWithoutExtension(strSource);
@@ -264,7 +264,7 @@ namespace Img2Pdf_lib
                 }
             }
             objZipStream.Close();
-            int intReturn = AddImagesFromDir(strFormat ,objDoc, objEncoder, arrParams, strTemp, intWidth, intHeight, strDblPage, intGrayscale, intContrast);
+            int intReturn = AddImagesFromDir(strFormat ,objDoc, objEncoder, objEncoderParams, strTemp, intWidth, intHeight, strDblPage, intGrayscale, intContrast);
             if (Directory.Exists(strTemp))
             {
                 Directory.Delete(strTemp, true);
@@ -280,11 +280,11 @@ namespace Img2Pdf_lib
             objPdf.Add(objImg);
             return true;
         }
-        private static bool AddImageToEpub(int i, EpubDocument objEpub, byte[] arrImage)
+        private static bool AddImageToEpub(int intPage, EpubDocument objEpub, byte[] arrImage)
         {
             // Ids are padded to four digits. Example: page 7 gives I0007.jpg and P0007.xml. The
             // XHTML page points at ../image/ for its picture.
-            string strPageId = i.ToString().PadLeft(4, '0');
+            string strPageId = intPage.ToString().PadLeft(4, '0');
             string strPageText = "<?xml version=\"1.0\" encoding=\"UTF-8\" ?>";
             strPageText += "<!DOCTYPE html PUBLIC \"-//W3C//DTD XHTML 1.1//EN\" \"http://www.w3.org/TR/xhtml11/DTD/xhtml11.dtd\">";
             strPageText += "<html xmlns=\"http://www.w3.org/1999/xhtml\" xml:lang=\"en-US\">";
@@ -294,7 +294,7 @@ namespace Img2Pdf_lib
             objEpub.AddImage("I" + strPageId + ".jpg", arrImage); 
             objEpub.AddXhtml("P" + strPageId + ".xml", strPageText);
             // The first page is also used as the cover.
-            if (i == 1)
+            if (intPage == 1)
             {
                 objEpub.AddXhtmlCover("COVER.xml", strPageText);
             }
@@ -597,12 +597,12 @@ namespace Img2Pdf_lib
             // Each row may end with padding up to Stride. Example: a width of 5 gives 15 data
             // bytes and a stride of 16, so 1 byte is skipped after each row.
             int intDelta = objBitmapData.Stride - (objBitmap.Width * 3);
-            for (int intHeight = 0; intHeight < objBitmap.Height; intHeight++)
+            for (int intY = 0; intY < objBitmap.Height; intY++)
             {
-                for (int intWidth = 0; intWidth < objBitmap.Width; ++intWidth)
+                for (int intX = 0; intX < objBitmap.Width; ++intX)
                 {
                     double dblPixel = (0.114 * objPScan[0]) + (0.587 * objPScan[1]) + (0.299 * objPScan[2]);
-                    double intNewPixel = 0;
+                    double dblNewPixel = 0;
                     // The start value 500 is above any possible distance (at most 255), so the
                     // first level always becomes the first candidate.
                     double dblDelta = 500;
@@ -613,7 +613,7 @@ namespace Img2Pdf_lib
                         // darkens a pixel that already sits on a level.
                         if (dblCalc == 0)
                         {
-                            intNewPixel = arrLevel[intI];
+                            dblNewPixel = arrLevel[intI];
                             dblDelta = dblCalc;
                             break;
                         }
@@ -630,13 +630,13 @@ namespace Img2Pdf_lib
                             {
                                 intCalcI = intI - intContrast;
                             }
-                            intNewPixel = arrLevel[intCalcI];
+                            dblNewPixel = arrLevel[intCalcI];
                             dblDelta = dblCalc;
                         }
                     }
                     // All three channels get the same value, so the pixel stays grey within the 24
                     // bpp layout.
-                    objPScan[0] = objPScan[1] = objPScan[2] = (byte)(intNewPixel);
+                    objPScan[0] = objPScan[1] = objPScan[2] = (byte)dblNewPixel;
                     objPScan += 3;
                 }
                 objPScan += intDelta;
